@@ -10,12 +10,10 @@ namespace CreatorProtect
 {
     // The plugin that BepInEx creates inside the game: it binds the settings and applies every
     // patch of this assembly, and holds the protection rules the patches and commands share.
-    [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
+    [BepInPlugin(PluginGuid, "CreatorProtect", "1.0.0")]
     public class Plugin : BaseUnityPlugin
     {
         public const string PluginGuid = "CreatorProtect";
-        public const string PluginName = "CreatorProtect";
-        public const string PluginVersion = "1.0.0";
 
         internal static ManualLogSource Log;
 
@@ -33,26 +31,16 @@ namespace CreatorProtect
         private void Awake()
         {
             Log = Logger;
-            ProtectedCreatorIds = Config.Bind("Protection", "ProtectedCreatorIds", "",
-                "Comma-separated character IDs whose pieces are protected (see cprot id / cprot scan).");
-            ProtectAllCreators = Config.Bind("Protection", "ProtectAllCreators", false,
-                "Protect the pieces of every creator, not only the listed ones.");
-            ProtectUnownedPieces = Config.Bind("Protection", "ProtectUnownedPieces", false,
-                "Protect pieces that have no creator recorded. Nobody may modify them then.");
-            BypassPlayerIds = Config.Bind("Protection", "BypassPlayerIds", "",
-                "Comma-separated character IDs that may modify every protected piece.");
-            BlockRemoval = Config.Bind("Blocking", "BlockRemoval", true,
-                "Refuse hammer deconstruction and removal of protected pieces.");
-            BlockPlayerDamage = Config.Bind("Blocking", "BlockPlayerDamage", true,
-                "Refuse damage to protected pieces from players who may not modify them.");
-            BlockAllDamage = Config.Bind("Blocking", "BlockAllDamage", false,
-                "Refuse all damage to protected pieces, from anyone or anything.");
-            BlockResourceDrops = Config.Bind("Blocking", "BlockResourceDrops", true,
-                "Drop no resources when a protected piece is destroyed while someone else plays here.");
-            PreventCollapse = Config.Bind("Blocking", "PreventCollapse", true,
-                "Protected pieces never collapse for lack of support.");
-            ServerEnforcement = Config.Bind("Blocking", "ServerEnforcement", true,
-                "Also veto removal requests that other clients send over the network.");
+            ProtectedCreatorIds = Config.Bind("Protection", "ProtectedCreatorIds", "", "Creator IDs to protect, comma-separated.");
+            ProtectAllCreators = Config.Bind("Protection", "ProtectAllCreators", false, "Protect every creator's pieces.");
+            ProtectUnownedPieces = Config.Bind("Protection", "ProtectUnownedPieces", false, "Protect pieces with no creator recorded.");
+            BypassPlayerIds = Config.Bind("Protection", "BypassPlayerIds", "", "IDs that may modify any piece, comma-separated.");
+            BlockRemoval = Config.Bind("Blocking", "BlockRemoval", true, "Refuse deconstruction and removal.");
+            BlockPlayerDamage = Config.Bind("Blocking", "BlockPlayerDamage", true, "Refuse damage from players.");
+            BlockAllDamage = Config.Bind("Blocking", "BlockAllDamage", false, "Refuse all damage.");
+            BlockResourceDrops = Config.Bind("Blocking", "BlockResourceDrops", true, "Drop no resources.");
+            PreventCollapse = Config.Bind("Blocking", "PreventCollapse", true, "Never collapse.");
+            ServerEnforcement = Config.Bind("Blocking", "ServerEnforcement", true, "Also veto removals that other clients request.");
 
             new Harmony(PluginGuid).PatchAll(Assembly.GetExecutingAssembly());
         }
@@ -120,19 +108,16 @@ namespace CreatorProtect
             return ids.Count == 0 ? "(none)" : JoinIds(ids, ", ");
         }
 
-        internal static bool AddProtectedId(long id)
-        {
-            List<long> ids = ParseIds(ProtectedCreatorIds.Value);
-            if (ids.Contains(id)) return false;
-            ids.Add(id);
-            ProtectedCreatorIds.Value = JoinIds(ids, ",");
-            return true;
-        }
+        internal static bool AddProtectedId(long id) { return EditProtected(id, true); }
+        internal static bool RemoveProtectedId(long id) { return EditProtected(id, false); }
 
-        internal static bool RemoveProtectedId(long id)
+        // False when the list would not change; a change is written to the config file.
+        private static bool EditProtected(long id, bool add)
         {
             List<long> ids = ParseIds(ProtectedCreatorIds.Value);
-            if (!ids.Remove(id)) return false;
+            if (ids.Contains(id) == add) return false;
+            if (add) ids.Add(id);
+            else ids.Remove(id);
             ProtectedCreatorIds.Value = JoinIds(ids, ",");
             return true;
         }

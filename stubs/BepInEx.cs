@@ -18,12 +18,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -131,14 +129,7 @@ namespace BepInEx.Logging
             _source = source;
         }
 
-        public void LogInfo(object data)
-        {
-            Console.WriteLine("[Info   :" + _source + "] " + data);
-        }
-
-        public void LogDebug(object data)
-        {
-            Console.WriteLine("[Debug  :" + _source + "] " + data);
-        }
+        public void LogInfo(object data) { Console.WriteLine("[Info   :" + _source + "] " + data); }
+        public void LogDebug(object data) { Console.WriteLine("[Debug  :" + _source + "] " + data); }
     }
 }

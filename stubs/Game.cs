@@ -131,11 +131,7 @@ public class HitData
 
 public class MessageHud
 {
-    public enum MessageType
-    {
-        TopLeft,
-        Center
-    }
+    public enum MessageType { Center }
 }
 
 public class GameCamera : MonoBehaviour

@@ -13,9 +13,7 @@ namespace UnityEngine
         // As in the engine, every component of a destroyed object gets its OnDestroy message.
         public static void Destroy(Object obj)
         {
-            GameObject go = obj as GameObject;
-            if (go == null) return;
-            foreach (Component c in go.Components) Component.SendMessage(c, "OnDestroy");
+            foreach (Component c in ((GameObject)obj).Components) Component.SendMessage(c, "OnDestroy");
         }
     }
 
