@@ -14,7 +14,7 @@ namespace CreatorProtect.Example
     // (see README) and prints what the game would show.
     internal static class Program
     {
-        private static readonly Dictionary<string, WearNTear> Pieces = new Dictionary<string, WearNTear>();
+        internal static readonly Dictionary<string, WearNTear> Pieces = new Dictionary<string, WearNTear>();
         private static Terminal console;
         private static Character monster;
 
