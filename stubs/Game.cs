@@ -54,7 +54,7 @@ public class WearNTear : MonoBehaviour
     // The game's structure check: a piece without support collapses.
     public void CheckSupport()
     {
-        if (m_nview.IsValid() && !HaveSupport()) DestroyPiece(null, false);
+        if (!HaveSupport()) DestroyPiece(null, false);
     }
 
     private void DestroyPiece(HitData hitData, bool blockDrop)
