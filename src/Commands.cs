@@ -154,9 +154,8 @@ namespace CreatorProtect
             sorted.Sort((a, b) => b.Value.CompareTo(a.Value));
 
             term.AddString("Creators of the " + all.Count + " pieces currently loaded around you:");
-            int shown = 0;
-            // At most 15 creators are printed. "shown" grows with i, so both counters stay equal.
-            for (int i = 0; i < sorted.Count && shown < 15; i++, shown++)
+            // At most 15 creators are printed.
+            for (int i = 0; i < sorted.Count && i < 15; i++)
             {
                 long creator = sorted[i].Key;
                 string mark = creator == 0 ? "0 (no creator recorded)" : creator.ToString(CultureInfo.InvariantCulture);
