@@ -16,8 +16,8 @@ namespace CreatorProtect
             if (!Plugin.PreventCollapse.Value) return;
 
             Piece piece = Plugin.PieceOf(__instance);
-            // The creator is not used here, because protection alone decides the result.
-            if (!Plugin.IsProtected(piece, out long creator)) return;
+            // Protection alone decides the result, so the creator is discarded.
+            if (!Plugin.IsProtected(piece, out _)) return;
 
             // Deliberately no actor check here: collapse has no player behind it.
             __result = true;
